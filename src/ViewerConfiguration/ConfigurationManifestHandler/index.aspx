@@ -1,0 +1,9 @@
+<%@ Page Language="C#" Inherits="Viewer.index" %>
+<!DOCTYPE html>
+<html id="HtmlTag" runat="server">
+<head>
+    <title>Viewer</title>
+</head>
+<body>
+</body>
+</html>
