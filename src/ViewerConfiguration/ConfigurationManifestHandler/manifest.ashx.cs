@@ -5,6 +5,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
+using System.Web.Configuration;
 
 namespace Viewer
 {
@@ -33,6 +34,12 @@ namespace Viewer
                 Array.Copy(paths, 0, newPaths, 0, (configBase != null) ? paths.Length - 3 : paths.Length - 4);
                 var base1 = string.Join("/", newPaths);
                 var manifestUri = base1 + "/viewer.appcache";
+                if (new Uri(manifestUri).GetLeftPart(UriPartial.Authority) != WebConfigurationManager.AppSettings["ViewerSite"])
+                {
+                    context.Response.StatusCode = 403;
+                    context.Response.End();
+                    return;
+                }
 
                 _replacementTokens["ViewerBaseUrl"] = string.Empty;
                 _replacementTokens["VirtualDirectoryUrl"] = base1 + "/";
