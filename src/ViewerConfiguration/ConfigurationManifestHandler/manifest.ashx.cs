@@ -32,8 +32,8 @@ namespace Viewer
                 var newPaths = new string[(configBase != null) ? paths.Length - 3 : paths.Length - 4 ];
 
                 Array.Copy(paths, 0, newPaths, 0, (configBase != null) ? paths.Length - 3 : paths.Length - 4);
-                var base1 = string.Join("/", newPaths);
-                var manifestUri = base1 + "/viewer.appcache";
+                var baseUrl = string.Join("/", newPaths);
+                var manifestUri = baseUrl + "/viewer.appcache";
                 if (new Uri(manifestUri).GetLeftPart(UriPartial.Authority) != WebConfigurationManager.AppSettings["ViewerSite"])
                 {
                     context.Response.StatusCode = 403;
@@ -42,7 +42,7 @@ namespace Viewer
                 }
 
                 _replacementTokens["ViewerBaseUrl"] = string.Empty;
-                _replacementTokens["VirtualDirectoryUrl"] = base1 + "/";
+                _replacementTokens["VirtualDirectoryUrl"] = baseUrl + "/";
                 _replacementTokens["RelativeProtocol"] = context.Request.IsSecureConnection
                                                              ? "https:"
                                                              : "http:";
