@@ -48,7 +48,7 @@ namespace Viewer
                                                              : "http:";
 
 
-                var request = (HttpWebRequest) WebRequest.Create(new Uri(manifestUri));
+                var request = WebRequest.Create(new Uri(manifestUri));
                 request.Method = context.Request.HttpMethod;
                 request.Method = "GET";
 
